@@ -161,7 +161,7 @@ namespace SQL4Unity
 
         }
 
-        public static string Message(int ix, string[] replace)
+        public static string Message(int ix, params string[] replace)
         {
             int x = checkIx(ix);
             string msg = errorList[x];

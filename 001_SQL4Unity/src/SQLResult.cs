@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SQL4UnityData;
 using System.Reflection;
 
 namespace SQL4Unity {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SQL4UnityData;
 
 namespace SQL4Unity {
    public class SQLTree {

@@ -75,7 +75,7 @@ namespace SQL4Unity {
 			return (obj1.Equals(obj2) || obj1 < obj2);
 		}
 		
-		public override bool Equals(Object obj)
+		public override bool Equals(object obj)
 		{
 			// standard checks
 			if (obj == null || GetType() != obj.GetType()) return false;

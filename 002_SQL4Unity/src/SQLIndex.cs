@@ -8,8 +8,8 @@ namespace SQL4Unity
         public Int32 colIndIx;      // find the equal-part of the key for the table-index
         public Index index;         // index to use
         public Column[] columns;    // index colommns
-        public Object[] oldKeys;    // keys of old row
-        public Object[] newKeys;    // keys of new row
+        public object[] oldKeys;    // keys of old row
+        public object[] newKeys;    // keys of new row
 
         public SQLIndex()
             {
@@ -37,8 +37,8 @@ namespace SQL4Unity
                 }
 
             // create buffers to hold keyvalues old and new
-            this.oldKeys = new Object[index.columns.Count];
-            this.newKeys = new Object[index.columns.Count];
+            this.oldKeys = new object[index.columns.Count];
+            this.newKeys = new object[index.columns.Count];
             for (int i = 0; i < oldKeys.Length; ++i)
                 {
                 oldKeys[i] = DBNull.Value;
@@ -46,7 +46,7 @@ namespace SQL4Unity
                 }
             }
 
-        public void setValue( Object value, Int32 ix )
+        public void setValue( object value, Int32 ix )
             {
             if (oldKeys != null && oldKeys.Length > ix)
                 oldKeys[ix] = value;

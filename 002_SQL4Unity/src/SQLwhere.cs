@@ -6,7 +6,7 @@ namespace SQL4Unity
     {
         public String column;       // tableAlias.columnname
         public String operand;
-        public Object value;
+        public object value;
         public SQLIndex[] index;    // indexes to use
         public Boolean join;        // join with other (sub)tabel
         public UInt16[] tabIds;     // involved tables

@@ -444,6 +444,35 @@ namespace SQL4Unity
 			this.id = obj.GetInstanceID();
 		}
 
+		public static UnityEngine.Object Get(Object o)
+		{
+			// The asset is loaded again from its path under Resources; a miss gives null.
+			return UnityEngine.Resources.Load(o.path);
+		}
+
+		/// <summary>
+		/// parm is matched case-insensitively after trimming and must be "name"; value is a path
+		/// under Resources. Any other parm throws ArgumentException, and a missing asset gives null.
+		/// </summary>
+		public static object isValid(string dataType, string parm, string value)
+		{
+			object rv = null;
+
+			switch(parm.ToLower().Trim())
+			{
+				case "name":
+					{
+						UnityEngine.Object o = UnityEngine.Resources.Load(value.Trim());
+						if (o != null)
+							rv = new Object (value.Trim(), dataType, o);
+					}break;
+
+				default: throw new ArgumentException();
+			}
+
+			return rv;
+		}
+
 		/// <summary>
 		/// Matching is by exact runtime type, so a subclass of a listed type falls to the else
 		/// branch and returns false.
