@@ -63,11 +63,12 @@ namespace SQL4Unity.Tests
         {
             SQLExecute sql = Things();
 
-            sql.Fails("insert into things (v3) values ({1,2})");
-            sql.Fails("insert into things (c32) values ({1,2,3,400})");
-            sql.Fails("insert into things (at) values ('yesterday')");
-            sql.Fails("insert into things (tex) values ({NAME:Textures/nosuch})");
-            sql.Fails("insert into things (go) values ({PATH:Hero})");
+            Assert.Equal("Value 1,2 for column v3 failed validation: A Vector3 must be in the format n,n,n",
+                         sql.Fails("insert into things (v3) values ({1,2})"));
+            Assert.EndsWith("A color32 must be in the format n,n,n,n", sql.Fails("insert into things (c32) values ({1,2,3,400})"));
+            Assert.EndsWith("A Date Time must be in the format 'yyyy-mm-dd hh:mm:ss'", sql.Fails("insert into things (at) values ('yesterday')"));
+            Assert.EndsWith("texture2d with name Textures/nosuch not found", sql.Fails("insert into things (tex) values ({NAME:Textures/nosuch})"));
+            Assert.EndsWith("A GameObject reference must be in the format NAME:name or TAG:tag", sql.Fails("insert into things (go) values ({PATH:Hero})"));
             Assert.Empty(sql.Ok("select v3 from things").Get());
         }
     }
