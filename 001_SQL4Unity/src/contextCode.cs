@@ -122,7 +122,7 @@ namespace SQL4Unity
                         if (!database.Open("", dbName))
                         {
                             result.message = SQLError.Message(58, dbName);
-                            break;
+                            return -1;
                         }
                         if (database.head == null)
                         {
