@@ -60,6 +60,7 @@ namespace SQL4Unity
 			indexName = (string) si.GetValue("indexName", typeof(string));
 			displayName = (string) si.GetValue("displayName", typeof(string));
 			type = (string) si.GetValue("type", typeof(string));
+			unique = (bool) si.GetValue("unique", typeof(bool));
 			hidden = (bool) si.GetValue("hidden", typeof(bool));
 			dropped = (bool) si.GetValue("dropped", typeof(bool));
 			created = (bool) si.GetValue("created", typeof(bool));
@@ -77,6 +78,7 @@ namespace SQL4Unity
 			si.AddValue("indexName", indexName);
 			si.AddValue("displayName", displayName);
 			si.AddValue("type", type);
+			si.AddValue("unique", unique);
 			si.AddValue("hidden", hidden);
 			si.AddValue("dropped", dropped);
 			si.AddValue("created", created);
