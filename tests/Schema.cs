@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using SQL4Unity;
 using Xunit;
@@ -78,7 +79,8 @@ namespace SQL4Unity.Tests
 
         /// <summary>
         /// players: id (auto, unique Sorted index pk), name (unique Dict index byname), team, nick;
-        /// scores: player (non-unique Sorted index byplayer), level, points.
+        /// scores: player (non-unique Sorted index byplayer), level (non-unique Dict index
+        /// bylevel), points; teams: tname, colour, without indexes.
         /// </summary>
         public static Schema Game()
         {
@@ -87,7 +89,26 @@ namespace SQL4Unity.Tests
                 .Index("players", "pk", "Sorted", true, "id")
                 .Index("players", "byname", "Dict", true, "name")
                 .Table("scores", Col("player", "int", allowNull: false), Col("level", "int"), Col("points", "int"))
-                .Index("scores", "byplayer", "Sorted", false, "player");
+                .Index("scores", "byplayer", "Sorted", false, "player")
+                .Index("scores", "bylevel", "Dict", false, "level")
+                .Table("teams", Col("tname", "string"), Col("colour", "string"));
+        }
+
+        /// <summary>
+        /// The Game database holding ann/red, bob/blue, cid/red; scores (1,1,100), (1,2,250),
+        /// (2,1,80), (1,3,999); teams red/crimson, blue/navy.
+        /// </summary>
+        public static SQLExecute Played(out string path)
+        {
+            path = Game().Save();
+            SQLExecute sql = new SQLExecute(path);
+            foreach (string row in new[] { "'ann', 'red'", "'bob', 'blue'", "'cid', 'red'" })
+                sql.Ok("insert into players (name, team) values (" + row + ")");
+            foreach (string row in new[] { "1, 1, 100", "1, 2, 250", "2, 1, 80", "1, 3, 999" })
+                sql.Ok("insert into scores (player, level, points) values (" + row + ")");
+            foreach (string row in new[] { "'red', 'crimson'", "'blue', 'navy'" })
+                sql.Ok("insert into teams (tname, colour) values (" + row + ")");
+            return sql;
         }
     }
 
@@ -109,13 +130,23 @@ namespace SQL4Unity.Tests
             return result.message;
         }
 
-        /// <summary>Column values of every row, in row order.</summary>
-        public static List<object> Column(this SQLResult result, string column)
+        /// <summary>
+        /// The rows as text, "a:b" for each row's selected values, rows separated by ", "; sorted
+        /// when the order is not the query's.
+        /// </summary>
+        public static string Rows(this SQLResult result, bool sorted = false)
         {
-            List<object> values = new List<object>();
+            List<string> rows = new List<string>();
             for (int row = 0; row < result.Get().Count; row++)
-                values.Add(result.Get(row, column));
-            return values;
+            {
+                List<string> values = new List<string>();
+                for (int column = 0; column < result.GetColumnNames().Count; column++)
+                    values.Add(Convert.ToString(result.Get(row, column), CultureInfo.InvariantCulture));
+                rows.Add(string.Join(":", values));
+            }
+            if (sorted)
+                rows.Sort(StringComparer.Ordinal);
+            return string.Join(", ", rows);
         }
     }
 }

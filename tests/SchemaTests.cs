@@ -15,7 +15,7 @@ namespace SQL4Unity.Tests
 
             Assert.True(fm.Open(schema.folder, "game"));
             Assert.Equal("game", fm.head.databaseName);
-            Assert.Equal(2, fm.sys.tables.Count);
+            Assert.Equal(3, fm.sys.tables.Count);
             Table players = fm.sys.tables[fm.sys.namIx["game.players"]];
             Assert.Equal(5, players.columns.Count);
             Assert.Equal(2, players.indexes.Count);

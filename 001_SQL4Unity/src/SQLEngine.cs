@@ -762,7 +762,11 @@ namespace SQL4Unity
                         List<ushort> list = walkTree(table, subTree);
                         for (int ix1 = 0; ix1 < list.Count; ix1++)
                         {
-                            remain.Add(list[ix1]);
+                            // A row that several branches match is kept once.
+                            if (!remain.Contains(list[ix1]))
+                            {
+                                remain.Add(list[ix1]);
+                            }
                         }
                     }
                 }
@@ -918,7 +922,15 @@ namespace SQL4Unity
                 {
                     rows[1] = indx[1].index.Find(where1, 0);
                 }
-                if (rows[1].Count > 0)
+                // After a swap, slot 0 holds the other table, so the rows to return are the matching
+                // rows of the probed slot, which are this table's own, each once.
+                if (swap)
+                {
+                    foreach (ushort rowId in rows[1])
+                        if (!result.Contains(rowId))
+                            result.Add(rowId);
+                }
+                else if (rows[1].Count > 0)
                 {
                     result.Add(rows[0][ix1]);
                 }

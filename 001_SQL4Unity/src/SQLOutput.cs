@@ -107,8 +107,9 @@ namespace SQL4Unity {
 			Dictionary<int, Dictionary<string, object>> rows = new Dictionary<int, Dictionary<string, object>>();
 			foreach (KeyValuePair<string, List<int>> list in sorted) {
 				// The group's first row is reused and overwritten with the aggregate results, so
-				// the other rows' non-aggregate values are dropped.
-				Dictionary<string, object> row = this.rows[list.Value[0]];
+				// the other rows' non-aggregate values are dropped. A group with no rows gets an
+				// empty row, which takes the functions' start values.
+				Dictionary<string, object> row = (list.Value.Count > 0) ? this.rows[list.Value[0]] : new Dictionary<string, object>();
 
 				if (cols.Count > 0) {
 					for (int i = 0; i < list.Value.Count; i ++) {

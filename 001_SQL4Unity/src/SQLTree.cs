@@ -148,7 +148,7 @@ namespace SQL4Unity {
 
 		/// <summary>
 		/// Bracket-free chain: each pass takes one clause, then pix moves to the next connector of
-		/// the current kind; a change of connector kind is read from the first character of what is
+		/// either kind; a change of connector kind is read from the first character of what is
 		/// left.
 		/// </summary>
 		static SQLTree makeBranch(Table table, string condition, List<SQLwhere> wheres) {
@@ -185,7 +185,7 @@ namespace SQL4Unity {
 						condition = condition.Substring(pix);	//removes the last where from the condition
 						if (condition.Length > 0) {
 							and = condition.Substring(0, 1) == "A";
-							pix = condition.Substring(1).IndexOf(and ? "A" : "O");
+							pix = condition.Substring(1).IndexOfAny(new char[] { 'A', 'O' });
 							if (pix == -1) {
 								pix = condition.Length;
 							} else

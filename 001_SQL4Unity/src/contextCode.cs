@@ -619,10 +619,11 @@ namespace SQL4Unity
                         }
                         orderby.Add(thisColumn.columnName, DataType.getFormat(thisColumn.dataType));
                     }
-                    // where_orderby is stepped back onto "order" or "group" so that the WHERE text
-                    // stops before that keyword. In the example, it goes from 9 to 8 and the WHERE
-                    // text is "x = 1".
-                    where_orderby--;
+                    // A written clause steps where_orderby back onto "order" or "group" so that the
+                    // WHERE text stops before that keyword. A clause made above for a lone aggregate
+                    // leaves it at the end of the command.
+                    if (where_orderby < parts.Length)
+                        where_orderby--;
                 }
 
                 // process the GROUP BY checks...
@@ -1035,8 +1036,8 @@ namespace SQL4Unity
                 this.where.Clear();
                 conditions = string.Empty;
 
-                // The operator list is searched in this order and the first entry found anywhere
-                // in the remaining text wins, not the leftmost one. Two-character operators come
+                // The leftmost operator in the remaining text belongs to the current term; where
+                // two start at the same place the earlier entry wins. Two-character operators come
                 // before "=", "<" and ">" so that ">=" is not read as ">" followed by a value of
                 // "=1". "in" and "between" carry surrounding blanks so that they only match as
                 // separate words.
@@ -1092,10 +1093,17 @@ namespace SQL4Unity
                     }
                     int operPos = 0;
                     bool operFound = false;
+                    int leftmost = int.MaxValue;
+                    foreach (string operation in operations)
+                    {
+                        int at = colList.ToLower().IndexOf(operation);
+                        if (at >= 0 && at < leftmost)
+                            leftmost = at;
+                    }
                     for (int t = 0; t < operations.Length; t++)
                     {
                         int pos = colList.ToLower().IndexOf(operations[t]);
-                        if (pos >= 0)
+                        if (pos >= 0 && pos == leftmost)
                         {
                             operFound = true;
 
@@ -1135,32 +1143,28 @@ namespace SQL4Unity
                                 return SQLError.Error(17, ref result.message, new string[] { leftColumn.displayName });
                             }
 
-                            // The first character decides how the value is delimited. Quoted text
-                            // and braced values may hold blanks, so the search for the ending
-                            // blank or paren starts after the closing quote or brace, not at the
-                            // start of the value.
+                            // The first character decides how the value is delimited. Quoted text,
+                            // braced values and parenthesised lists may hold blanks, so such a
+                            // value ends right after its closing quote, brace or paren.
                             switch (colList.Substring(0, 1))
                             {
                                 case "'":
                                     {
                                         int valueColonPos = colList.Substring(1).IndexOf("'") + 1;
-                                        posSpace = colList.Substring(valueColonPos).IndexOf(" ") + valueColonPos + 2;
-                                        posParen = colList.Substring(valueColonPos).IndexOf(")") + valueColonPos + 2;
+                                        posSpace = posParen = valueColonPos + 1;
                                         break;
                                     }
                                 case "{":
                                     {
                                         int valueColonPos = colList.Substring(1).IndexOf("}") + 1;
-                                        posSpace = colList.Substring(valueColonPos).IndexOf(" ") + valueColonPos + 2;
-                                        posParen = colList.Substring(valueColonPos).IndexOf(")") + valueColonPos + 2;
+                                        posSpace = posParen = valueColonPos + 1;
                                         break;
                                     }
                                 case "(":
                                     {
                                         // we MUST have an 'in or 'between' clause
                                         int valueParenPos = colList.Substring(1).IndexOf(")") + 1;
-                                        posSpace = colList.Substring(valueParenPos).IndexOf(" ") + valueParenPos + 2;
-                                        posParen = colList.Substring(valueParenPos).IndexOf(")") + valueParenPos + 2;
+                                        posSpace = posParen = valueParenPos + 1;
                                         break;
                                     }
                                 default:

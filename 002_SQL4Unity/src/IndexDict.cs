@@ -212,8 +212,8 @@ namespace SQL4Unity
 				}
 				break;
 			case "in":
-				// "in" expects value as a List<T>; missing members are skipped.
-				List<T> set = (List<T>) value;
+				// "in" expects value as a List<object> of T values; missing members are skipped.
+				List<T> set = ((List<object>) value).ConvertAll(v => (T) v);
 				for (int ix = 0; ix < set.Count; ix++) 
 				{
 					if (rows.ContainsKey(set[ix])) 
@@ -243,9 +243,9 @@ namespace SQL4Unity
 				}
 				break;
 			case "between":
-				// "between" expects a List<T> of two bounds, both inclusive: bounds 3 and 5 match
-				// keys 3, 4 and 5.
-				List<T> pair = (List<T>) value;
+				// "between" expects a List<object> of two T bounds, both inclusive: bounds 3 and 5
+				// match keys 3, 4 and 5.
+				List<T> pair = ((List<object>) value).ConvertAll(v => (T) v);
 				foreach (T key in rows.Keys) 
 				{
 					if (Utility.compare( ">=", key, pair[0] ) && Utility.compare( "<=", key, pair[1] )) 

@@ -175,7 +175,7 @@ namespace SQL4Unity
 				}
 				break;
 			case "in":
-				List<T> set = (List<T>) value;
+				List<T> set = ((List<object>) value).ConvertAll(v => (T) v);
 				for (int ix = 0; ix < set.Count; ix++) 
 				{
 					if (rows.ContainsKey(set[ix])) 
