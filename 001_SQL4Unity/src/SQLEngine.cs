@@ -434,7 +434,12 @@ namespace SQL4Unity
                 foreach (string colName in parse.columns.Keys)
                 {
                     Column col = sys.columns[sys.namIx[colName]];
-                    newRow.SetValue(col.id, parse.columns[colName]);
+                    object value = parse.columns[colName];
+                    // For set a = b the parser keeps b's column name; b's value is this row's.
+                    ushort valueCol;
+                    if (value is string && sys.namIx.TryGetValue((string)value, out valueCol) && table.columns.Contains(valueCol))
+                        value = row.GetValue(valueCol);
+                    newRow.SetValue(col.id, value);
                 }
                 // Check indexes for columns
                 for (int ix1 = 0; ix1 < table.indexes.Count; ix1++)

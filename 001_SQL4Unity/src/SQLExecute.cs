@@ -228,6 +228,8 @@ namespace SQL4Unity
                 if (parse.database != null)
                 {
                     parse.database.Refresh();
+                    // The schema objects are read again, so the parser takes the new ones.
+                    parse.sys = parse.database.sys;
                 }
             }
         }

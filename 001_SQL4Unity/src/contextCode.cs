@@ -365,7 +365,7 @@ namespace SQL4Unity
                             if (!DataType.isValid(colSchema.dataType, colSchema.value, ref result.message, out autoIdent))
                             {
                                 return(SQLError.Error(27, ref result.message,//  E0027 - Default value failed datatype validation
-                                                new string[3] { colSchema.value, columnNames[c], result.message }, trace));
+                                                new string[3] { colSchema.value, colSchema.displayName, result.message }, trace));
                             }
                             columns.Add(colSchema.columnName, autoIdent);
                         }
@@ -792,7 +792,9 @@ namespace SQL4Unity
                         int val2 = parts[t].Substring(val1+1).IndexOf(realSeparator?"}":"'");
                         if (val2 < 0)
                         {
-                            start = setClause.Substring(start).IndexOf(realSeparator ? "{" : "'");
+                            // The piece is found from the end of the last reassembled value on,
+                            // so start becomes the offset of its opening delimiter in setClause.
+                            start = setClause.IndexOf(parts[t], start) + val1;
                             if (start < 0)
                             {
                                 SQLError.Error(25, ref result.message, new string[] { setClause }, trace);

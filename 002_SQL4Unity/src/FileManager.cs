@@ -90,7 +90,8 @@ namespace SQL4Unity
 
         try
         {
-          file = File.Open(Path.Combine(path, name), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+          // Unbuffered (buffer size 1), so that every page read sees what another writer has saved.
+          file = new FileStream(Path.Combine(path, name), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
         }
         catch
         {

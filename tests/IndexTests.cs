@@ -1,0 +1,90 @@
+using SQL4Unity;
+using Xunit;
+
+namespace SQL4Unity.Tests
+{
+    public class IndexTests
+    {
+        /// <summary>
+        /// entries with a unique and a non-unique index of each kind, and a unique index over two
+        /// columns; the file is reopened before every command. Indexed columns are always given.
+        /// </summary>
+        static string Entries()
+        {
+            return new Schema()
+                .Table("entries", Schema.Col("a", "int"), Schema.Col("b", "string"), Schema.Col("c", "int"),
+                       Schema.Col("d", "string"), Schema.Col("e", "int"), Schema.Col("f", "int"))
+                .Index("entries", "ua", "Sorted", true, "a")
+                .Index("entries", "ub", "Dict", true, "b")
+                .Index("entries", "nc", "Sorted", false, "c")
+                .Index("entries", "nd", "Dict", false, "d")
+                .Index("entries", "uef", "Dict", true, "e", "f")
+                .Save();
+        }
+
+        static SQLResult Ok(string path, string command)
+        {
+            return new SQLExecute(path).Ok(command);
+        }
+
+        static string Fails(string path, string command)
+        {
+            return new SQLExecute(path).Fails(command);
+        }
+
+        [Fact]
+        public void NonUniqueIndexesTakeRepeatedKeysAfterReopening()
+        {
+            string path = Entries();
+
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (1, 'x', 5, 'p', 1, 1)");
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (2, 'y', 5, 'p', 1, 2)");
+
+            Assert.Equal("1, 2", Ok(path, "select a from entries where c = 5").Rows(sorted: true));
+            Assert.Equal("1, 2", Ok(path, "select a from entries where d = 'p'").Rows(sorted: true));
+        }
+
+        [Fact]
+        public void UniqueIndexesRefuseRepeatedKeysAfterReopening()
+        {
+            string path = Entries();
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (1, 'x', 5, 'p', 1, 1)");
+
+            Assert.Equal("Duplicate key in index ua: 1 ", Fails(path, "insert into entries (a, b, c, d, e, f) values (1, 'y', 5, 'p', 2, 2)"));
+            Assert.Equal("Duplicate key in index ub: x ", Fails(path, "insert into entries (a, b, c, d, e, f) values (2, 'x', 5, 'p', 2, 2)"));
+            Assert.Equal("Duplicate key in index uef: 1 1 ", Fails(path, "insert into entries (a, b, c, d, e, f) values (2, 'y', 5, 'p', 1, 1)"));
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (2, 'y', 5, 'p', 1, 2)");
+
+            Assert.Equal("1:x, 2:y", Ok(path, "select a, b from entries").Rows(sorted: true));
+            Assert.Equal("2", Ok(path, "select a from entries where b = 'y'").Rows());
+            Assert.Equal("2", Ok(path, "select a from entries where e = 1 and f = 2").Rows());
+        }
+
+        [Fact]
+        public void ARefusedRowLeavesNoKeyInTheOtherIndexes()
+        {
+            string path = Entries();
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (1, 'x', 5, 'p', 1, 1)");
+
+            Fails(path, "insert into entries (a, b, c, d, e, f) values (2, 'x', 5, 'p', 2, 2)");
+
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (2, 'y', 5, 'p', 2, 2)");
+            Assert.Equal("2", Ok(path, "select a from entries where a = 2").Rows());
+        }
+
+        [Fact]
+        public void UpdatesAndDeletesMoveTheKeys()
+        {
+            string path = Entries();
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (1, 'x', 5, 'p', 1, 1)");
+
+            Ok(path, "update entries set b = 'z' where a = 1");
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (2, 'x', 5, 'p', 2, 2)");
+            Ok(path, "delete from entries where a = 1");
+            Ok(path, "insert into entries (a, b, c, d, e, f) values (1, 'z', 5, 'p', 1, 1)");
+
+            Assert.Equal("1:z, 2:x", Ok(path, "select a, b from entries").Rows(sorted: true));
+            Assert.Equal("1", Ok(path, "select a from entries where b = 'z'").Rows());
+        }
+    }
+}
