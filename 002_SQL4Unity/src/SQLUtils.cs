@@ -103,6 +103,10 @@ namespace SQL4Unity
 			{
 				if (System.IO.File.Exists(newPath)) 
 				{
+					// A URL or WebGL source is waited for through callBack, so the existing copy is
+					// reported there too, on the next frame, once the caller holds the path.
+					if (mono != null && (origPath.StartsWith("file://") || origPath.StartsWith("http") || Application.platform == RuntimePlatform.WebGLPlayer))
+						mono.StartCoroutine (Copied ());
 					return Application.persistentDataPath + "/";	// database exists
 				}
 
@@ -151,6 +155,13 @@ namespace SQL4Unity
 			}
 
 			return Application.persistentDataPath + "/";
+		}
+
+		private static IEnumerator Copied()
+		{
+			yield return null;
+			if (callBack != null)
+				callBack(true);
 		}
 
 		private static IEnumerator GetFile(string name, string origPath, string newPath )
