@@ -69,6 +69,8 @@ namespace SQL4Unity.Tests
             Assert.EndsWith("A Date Time must be in the format 'yyyy-mm-dd hh:mm:ss'", sql.Fails("insert into things (at) values ('yesterday')"));
             Assert.EndsWith("texture2d with name Textures/nosuch not found", sql.Fails("insert into things (tex) values ({NAME:Textures/nosuch})"));
             Assert.EndsWith("A GameObject reference must be in the format NAME:name or TAG:tag", sql.Fails("insert into things (go) values ({PATH:Hero})"));
+            Assert.EndsWith("GameObject with NAME Nobody not found", sql.Fails("insert into things (go) values ({NAME:Nobody})"));
+            Assert.EndsWith("GameObject with TAG Nobody not found", sql.Fails("insert into things (go) values ({TAG:Nobody})"));
             Assert.Empty(sql.Ok("select v3 from things").Get());
         }
     }

@@ -624,7 +624,7 @@ namespace SQL4Unity
 
 		/// <summary>
 		/// parm is matched case-insensitively after trimming and must be "name" or "tag". Any other
-		/// value throws ArgumentException.
+		/// value throws ArgumentException, and an object that is not found gives null.
 		/// </summary>
 		public static object isValid(string parm, string value)
 		{
@@ -639,13 +639,15 @@ namespace SQL4Unity
 					case "name":
 						{
 							UnityEngine.GameObject o = UnityEngine.GameObject.Find(value.Trim());
-							rv = new GameObject (value.Trim(),string.Empty,o);
+							if (o != null)
+								rv = new GameObject (value.Trim(),string.Empty,o);
 						}break;
 	
 					case "tag":
 						{
 							UnityEngine.GameObject o = UnityEngine.GameObject.FindGameObjectWithTag(value.Trim());
-							rv = new GameObject (string.Empty,value.Trim(),o);
+							if (o != null)
+								rv = new GameObject (string.Empty,value.Trim(),o);
 						}break;
 				
 					default: throw new ArgumentException();
