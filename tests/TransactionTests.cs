@@ -93,5 +93,20 @@ namespace SQL4Unity.Tests
 
             Assert.Equal("ann, bob, cid", two.Ok("select name from players").Rows(sorted: true));
         }
+
+        [Fact]
+        public void ACommitOverAnotherWritersNewerCommitIsRefused()
+        {
+            string path = Schema.Game().Save();
+            SQLExecute one = new SQLExecute(path);
+            SQLExecute two = new SQLExecute(path);
+            one.AutoCommit(false);
+
+            one.Ok("insert into players (name) values ('ann')");
+            two.Ok("insert into players (name) values ('bob')");
+
+            Assert.Equal("Commit failed.", one.Fails("commit"));
+            Assert.Equal("bob", Names(path));
+        }
     }
 }

@@ -48,6 +48,19 @@ namespace SQL4Unity.Tests
         }
 
         [Fact]
+        public void ComparesDates()
+        {
+            SQLExecute sql = Things();
+            sql.Ok("insert into things (at) values ('2024-05-01 10:30:00')");
+            sql.Ok("insert into things (at) values ('2023-12-31')");
+
+            SQLResult result = sql.Ok("select at from things where at > '2024-01-01'");
+
+            Assert.Equal(new DateTime(2024, 5, 1, 10, 30, 0), ((SQLDate)result.Get(0, "at")).get());
+            Assert.Equal(1, result.rowsAffected);
+        }
+
+        [Fact]
         public void FindsGameObjectsByTag()
         {
             UnityEngine.GameObject boss = new UnityEngine.GameObject("Boss") { tag = "Enemy" };
