@@ -51,6 +51,7 @@ namespace SQL4Unity.Tests
             Assert.False(result.isNull(0, "team"));
             Assert.Null(result.Get(0, "points"));
             Assert.Null(result.Get(2, 0));
+            Assert.Null(result.Get(0, 2));
             Assert.Null(result.Get(2));
             Assert.Contains("not found", result.message);
         }

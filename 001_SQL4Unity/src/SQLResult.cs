@@ -70,7 +70,7 @@ namespace SQL4Unity {
 		public object Get(int rowIx, int columnIx) {
 			if (rows == null)
 				return null;
-			if (rows.ContainsKey(rowIx) && columnIx >= 0 && columnIx < columns.Count) {
+			if (rows.ContainsKey(rowIx) && columnIx >= 0 && columnIx < colList.Count) {
 				string field = colList[columnIx];
 				if (rows[rowIx].ContainsKey(field)) {
 					return rows[rowIx][field];
