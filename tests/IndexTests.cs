@@ -73,6 +73,21 @@ namespace SQL4Unity.Tests
         }
 
         [Fact]
+        public void SortedRangesWithBoundsBetweenKeys()
+        {
+            string path = Entries();
+            foreach (string row in new[] { "1, 'w', 1, 'p', 1, 1", "3, 'x', 1, 'p', 1, 2", "5, 'y', 1, 'p', 1, 3", "7, 'z', 1, 'p', 1, 4" })
+                Ok(path, "insert into entries (a, b, c, d, e, f) values (" + row + ")");
+
+            Assert.Equal("3", Ok(path, "select a from entries where a between (2,4)").Rows());
+            Assert.Equal("1, 3", Ok(path, "select a from entries where a between (0,4)").Rows(sorted: true));
+            Assert.Equal("3, 5, 7", Ok(path, "select a from entries where a between (2,9)").Rows(sorted: true));
+            Assert.Equal("", Ok(path, "select a from entries where a between (8,9)").Rows());
+            Assert.Equal("5, 7", Ok(path, "select a from entries where a > 3").Rows(sorted: true));
+            Assert.Equal("1, 3", Ok(path, "select a from entries where a <= 4").Rows(sorted: true));
+        }
+
+        [Fact]
         public void UpdatesAndDeletesMoveTheKeys()
         {
             string path = Entries();

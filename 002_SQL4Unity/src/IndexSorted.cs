@@ -248,12 +248,12 @@ namespace SQL4Unity
 				if (finds == "<")
 					iibeg++;
 				IList<List<ushort>> vs2 = rows.Values;
-				// The upper bound is searched again each pass; when it lies below the start key
-				// the loop stops.
-				for (int ix = iibeg; ix <= BinaryChop( (T)pair[1], out finds); ix++) 
+				// The upper bound is searched again each pass; the loop runs up to its key, or to the
+				// key before when the search lands on a larger one, and stops at once when that lies
+				// below the start key.
+				for (int ix = iibeg; ix < BinaryChop( (T)pair[1], out finds) + (finds == ">" ? 0 : 1); ix++) 
 				{
 						List<ushort> lists = vs2[ix];
-						if (finds == ">") break;
 						for (int ix2 = 0; ix2 < lists.Count; ix2++) 
 						{ 
 							ushort rowid = lists[ix2];
