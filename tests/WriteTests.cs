@@ -108,6 +108,8 @@ namespace SQL4Unity.Tests
             Assert.Empty(sql.Ok("select points from scores where player = 1").Get());
             Assert.Equal("3 row(s) deleted", sql.Ok("delete from players").message);
             Assert.Equal("0", new SQLExecute(path).Ok("select count(*) from players").Rows());
+            Assert.Equal("0 row(s) updated", sql.Ok("update players set team = 'x' where id > 1").message);
+            Assert.Equal("0 row(s) deleted", sql.Ok("delete from players where id between (1,5)").message);
         }
 
         [Fact]

@@ -149,6 +149,9 @@ namespace SQL4Unity
 		public override List<ushort> Find( string whereOperand, object value )
 		{
 			List<ushort> rowids = new List<ushort>();
+			// BinaryChop expects at least one key; with none, nothing matches.
+			if (rows.Count == 0)
+				return rowids;
 			switch (whereOperand) 
 			{
 			case "=":
