@@ -52,6 +52,8 @@ namespace SQL4Unity.Tests
         [InlineData("select name from players where (team = 'red' and id > 1) or name = 'bob'", "bob, cid")]
         [InlineData("select name from players where team = 'red' and (id = 1 or name = 'bob')", "ann")]
         [InlineData("select name from players where team = 'red' and id = 1 or name = 'bob'", "ann, bob")]
+        [InlineData("select name from players where name = 'bob' or team = 'red' and id = 1", "ann, bob")]
+        [InlineData("select name from players where id = 9 and team = 'red' or name = 'bob'", "bob")]
         public void WhereSelectsTheMatchingRows(string query, string rows)
         {
             Assert.Equal(rows, Played().Ok(query).Rows(sorted: true));

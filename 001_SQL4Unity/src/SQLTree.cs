@@ -148,7 +148,7 @@ namespace SQL4Unity {
 
 		/// <summary>
 		/// Bracket-free chain: each pass takes one clause, then pix moves to the next connector of
-		/// either kind; a change of connector kind is read from the first character of what is
+		/// the current kind; a change of connector kind is read from the first character of what is
 		/// left.
 		/// </summary>
 		static SQLTree makeBranch(Table table, string condition, List<SQLwhere> wheres) {
@@ -156,7 +156,14 @@ namespace SQL4Unity {
 				int aix = condition.IndexOf("A");
 				int oix = condition.IndexOf("O");
 				SQLTree block = new SQLTree();
-				if (aix < 0 && oix < 0) {
+				if (aix >= 0 && oix >= 0) {
+					// "and" binds before "or": each part between two "or"s is an and-chain of its own.
+					foreach (string part in condition.Split('O')) {
+						SQLTree sub = makeBranch(table, part, wheres);
+						if (sub != null)
+							block.ors.Add(sub);
+					}
+				} else if (aix < 0 && oix < 0) {
 					SQLwhere where = fillWhere(table, condition, wheres);
 					if (where == null)
 						return null;
@@ -185,7 +192,7 @@ namespace SQL4Unity {
 						condition = condition.Substring(pix);	//removes the last where from the condition
 						if (condition.Length > 0) {
 							and = condition.Substring(0, 1) == "A";
-							pix = condition.Substring(1).IndexOfAny(new char[] { 'A', 'O' });
+							pix = condition.Substring(1).IndexOf(and ? "A" : "O");
 							if (pix == -1) {
 								pix = condition.Length;
 							} else
