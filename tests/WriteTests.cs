@@ -78,6 +78,7 @@ namespace SQL4Unity.Tests
             SQLExecute sql = Schema.Played(out path);
 
             Assert.Equal("Update refused: it would break unique index byname", sql.Fails("update players set name = 'ann' where id = 2"));
+            Assert.Equal("Update refused: it would break unique index byname", sql.Fails("update players set name = 'zed'"));
             Assert.Equal("Column name cannot be set to NULL", sql.Fails("update players set name = null"));
             Assert.Equal("Column id is auto-increment and takes no value", sql.Fails("update players set id = 7"));
             Assert.Equal("Column team is set twice", sql.Fails("update players set team = 'a', team = 'b'"));

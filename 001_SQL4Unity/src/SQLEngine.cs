@@ -333,8 +333,8 @@ namespace SQL4Unity
                     {
                         rows = table.datatable.rowIds;
                     }
-                    // A single-column unique index is tested only against the new value itself.
-                    // The check does not depend on how many rows match.
+                    // A single-column unique index refuses a new value that it already holds, or
+                    // that would go to more than one row.
                     for (int ix1 = 0; ix1 < table.indexes.Count; ix1++)
                     {
                         Index index = sys.indexes[table.indexes[ix1]];
@@ -350,7 +350,7 @@ namespace SQL4Unity
                                         // CheckKey returning true is treated as the key already
                                         // existing, which gives error 43 with the index's display
                                         // name.
-                                        if (index.CheckKey(new object[] { col.Value }))
+                                        if (index.CheckKey(new object[] { col.Value }) || rows.Count > 1)
                                         {
                                             result.message = SQLError.Message(43, new string[] { index.displayName });
                                             return false;
