@@ -55,6 +55,8 @@ namespace SQL4Unity.Tests
             Assert.Equal("Duplicate key in index uef: 1 1 ", Fails(path, "insert into entries (a, b, c, d, e, f) values (2, 'y', 5, 'p', 1, 1)"));
             Ok(path, "insert into entries (a, b, c, d, e, f) values (2, 'y', 5, 'p', 1, 2)");
 
+            Assert.Equal("Update refused: it would break unique index uef", Fails(path, "update entries set f = 5"));
+            Assert.Equal("Update refused: it would break unique index uef", Fails(path, "update entries set f = 1 where a = 2"));
             Assert.Equal("1:x, 2:y", Ok(path, "select a, b from entries").Rows(sorted: true));
             Assert.Equal("2", Ok(path, "select a from entries where b = 'y'").Rows());
             Assert.Equal("2", Ok(path, "select a from entries where e = 1 and f = 2").Rows());

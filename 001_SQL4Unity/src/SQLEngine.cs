@@ -375,6 +375,7 @@ namespace SQL4Unity
                                 if (foundCol)
                                 {
                                     SQLIndex skey = new SQLIndex(index, sys);
+                                    List<Multi> newKeys = new List<Multi>();
                                     for (int ix2 = 0; ix2 < rows.Count; ix2++)
                                     {
                                         DataRow row = table.datatable.Get(rows[ix2]);
@@ -394,11 +395,14 @@ namespace SQL4Unity
                                                 }
                                             }
                                         }
-                                        if (index.CheckKey((object[])skey.newKeys))
+                                        // A key that another matched row would also take is refused too.
+                                        Multi newKey = new Multi(skey.newKeys);
+                                        if (index.CheckKey((object[])skey.newKeys) || newKeys.Contains(newKey))
                                         {
                                             result.message = SQLError.Message(43, new string[] { index.displayName });
                                             return false;
                                         }
+                                        newKeys.Add(newKey);
                                     }
                                 }
                             }
