@@ -205,13 +205,11 @@ namespace UnityEngine
     public class AudioClip : Object { }
 
     /// <summary>
-    /// Loads path.* from the Resources folder beside the running program: a text file as a
+    /// Loads path.* from the Resources folder beside the running program: a .txt file as a
     /// TextAsset, anything else as an Object named after the file; null when there is none.
     /// </summary>
     public static class Resources
     {
-        static readonly string[] textFiles = { ".txt", ".json", ".xml", ".csv" };
-
         public static Object Load(string path)
         {
             string folder = Path.Combine(AppContext.BaseDirectory, "Resources", Path.GetDirectoryName(path));
@@ -221,7 +219,7 @@ namespace UnityEngine
             if (file == null)
                 return null;
             string name = Path.GetFileNameWithoutExtension(file);
-            if (textFiles.Contains(Path.GetExtension(file).ToLower()))
+            if (Path.GetExtension(file).ToLower() == ".txt")
                 return new TextAsset { name = name, text = File.ReadAllText(file) };
             return new Object { name = name };
         }
