@@ -103,5 +103,37 @@ namespace SQL4Unity.Tests
             Assert.Equal("1:z, 2:x", Ok(path, "select a, b from entries").Rows(sorted: true));
             Assert.Equal("1", Ok(path, "select a from entries where b = 'z'").Rows());
         }
+
+        /// <summary>
+        /// items with a non-unique index over (kind, price), orders joined on kind; every command
+        /// runs on the reopened file, after an update and a delete have moved keys.
+        /// </summary>
+        [Theory]
+        [InlineData("Sorted")]
+        [InlineData("Dict")]
+        public void ColumnsOfATwoColumnIndexAnswerAlone(string type)
+        {
+            string path = new Schema("shop")
+                .Table("items", Schema.Col("sku", "int", auto: true), Schema.Col("title", "string"), Schema.Col("price", "float"), Schema.Col("kind", "string"))
+                .Index("items", "byKindPrice", type, false, "kind", "price")
+                .Table("orders", Schema.Col("sku", "int"), Schema.Col("qty", "int"), Schema.Col("kind", "string"))
+                .Save();
+            foreach (string row in new[] { "'sword', 12.5, 'weapon'", "'shield', 8, 'armor'", "'bow', 20.25, 'weapon'", "'helmet', 5.5, 'armor'", "'boots', 20.25, 'armor'", "'dagger', 5.5, 'armor'", "'junk', 1, 'junk'" })
+                Ok(path, "insert into items (title, price, kind) values (" + row + ")");
+            Assert.Equal("junk", Ok(path, "select title from items where kind = 'junk' and price = 1").Rows());
+            Ok(path, "update items set kind = 'weapon' where title = 'dagger'");
+            Ok(path, "delete from items where title = 'junk'");
+            foreach (string row in new[] { "1, 2, null", "2, 1, null", "3, 4, 'weapon'", "2, 6, 'armor'" })
+                Ok(path, "insert into orders (sku, qty, kind) values (" + row + ")");
+
+            Assert.Equal("bow, dagger, sword", Ok(path, "select title from items where kind = 'weapon'").Rows(sorted: true));
+            Assert.Equal("dagger, helmet", Ok(path, "select title from items where price = 5.5").Rows(sorted: true));
+            Assert.Equal("helmet", Ok(path, "select title from items where kind = 'armor' and price = 5.5").Rows());
+            Assert.Equal("boots, shield", Ok(path, "select title from items where kind = 'armor' and price > 6").Rows(sorted: true));
+            Assert.Equal("boots, helmet, shield", Ok(path, "select title from items where kind in ('armor','junk')").Rows(sorted: true));
+            Assert.Equal("dagger, helmet, shield", Ok(path, "select title from items where price between (5, 9)").Rows(sorted: true));
+            Assert.Equal("bow, dagger, sword", Ok(path, "select title from items where kind != 'armor'").Rows(sorted: true));
+            Assert.Equal("boots:6, helmet:6, shield:6", Ok(path, "select title, qty from orders, items where orders.kind = items.kind and qty > 5").Rows(sorted: true));
+        }
     }
 }

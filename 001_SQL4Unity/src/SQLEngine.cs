@@ -699,7 +699,7 @@ namespace SQL4Unity
                     {
                         return evaluateJoin(table, tree.where);
                     }
-                    if (tree.where.index == null)
+                    if (tree.where.index == null || (tree.where.index[0].columns.Length > 1 && tree.where.operand != "="))
                     {
                         return table.Find(tree.where);
                     }
@@ -929,6 +929,7 @@ namespace SQL4Unity
                 }
                 else
                 {
+                    indx[1].setValue(data[ix1], indx[1].colIndIx);
                     rows[1] = indx[1].index.Find(where1, 0);
                 }
                 // After a swap, slot 0 holds the other table, so the rows to return are the matching

@@ -40,9 +40,9 @@ namespace SQL4Unity {
 		}
 
 		/// <summary>
-		/// Children are merged first. Within one AND level, a condition on another column of the
+		/// Children are merged first. Within one AND level, an = condition on another column of the
 		/// same multi-column index copies its key into the first index and marks itself ignore, so
-		/// the index is probed once.
+		/// the index is probed once. The first condition must be = too.
 		/// </summary>
 		private static void mergeIndex(SQLTree tree) {
 			if (tree == null)
@@ -61,7 +61,7 @@ namespace SQL4Unity {
 					SQLIndex ix2 = getIndex(tree, ti2);
 					if (ix2 == null)
 						continue;
-					if (ix1.index.id == ix2.index.id && ix1.colIndIx != ix2.colIndIx) {
+					if (ix1.index.id == ix2.index.id && ix1.colIndIx != ix2.colIndIx && tree.ands[ti].where.operand == "=" && tree.ands[ti2].where.operand == "=") {
 						ix1.oldKeys[ix2.colIndIx] = ix2.oldKeys[ix2.colIndIx];
 						tree.ands[ti2].ignore = true;
 					}

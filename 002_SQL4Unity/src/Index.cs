@@ -226,6 +226,15 @@ namespace SQL4Unity
 			if (ii.columns.Length > 1) 
 			{
 				val = new Multi(ii.oldKeys);
+				// A key given in part matches every key that equals it on the parts it holds.
+				if (Array.IndexOf(ii.oldKeys, DBNull.Value) >= 0)
+				{
+					List<ushort> rows = new List<ushort>();
+					foreach (KeyValuePair<ushort, object> kv in GetKeyVals())
+						if (kv.Value.Equals(val))
+							rows.Add(kv.Key);
+					return rows;
+				}
 			}
 			else
 				val = where.value;

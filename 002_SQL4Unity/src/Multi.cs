@@ -37,17 +37,17 @@ namespace SQL4Unity {
 		{ 
 			// Lesser results are ordered first, hence all future from bottom to start
 			// First test different as DBNull always is small
-			string whereOperand = "<=";
+			string whereOperand = "<";
 			// Each key is checked from last column to first; a DBNull in obj2 matches any value in
-			// that position.
+			// that position, and the first column that differs decides.
 			for (int ix = (obj1.keys.Length - 1); ix >= 0; ix--) 
 			{
-				if (obj2.keys[ix] != DBNull.Value && !Utility.compare(whereOperand, obj2.keys[ix], obj1.keys[ix] ) ) 
+				if (obj2.keys[ix] != DBNull.Value && !obj1.keys[ix].Equals(obj2.keys[ix]) ) 
 				{ 
-					return false;		// First element not greater than then we cannot be.
+					return Utility.compare(whereOperand, obj2.keys[ix], obj1.keys[ix] );
 				}
 			}
-			return true;				// if we get here then every element was greater than or DBNull.
+			return false;				// equal keys are not greater.
 		}
 
 		public static bool operator >= (Multi obj1, Multi obj2)	
@@ -58,16 +58,16 @@ namespace SQL4Unity {
 		public static bool operator < (Multi obj1, Multi obj2)	
 		{ 
 			// Lesser results are ordered first, hence all future from bottom to start
-			string whereOperand = ">=";
+			string whereOperand = ">";
 			for (int ix = (obj1.keys.Length - 1); ix >= 0; ix--) 
 			{
 				
-				if (obj2.keys[ix] != DBNull.Value && !Utility.compare(whereOperand, obj2.keys[ix], obj1.keys[ix] ) ) 
+				if (obj2.keys[ix] != DBNull.Value && !obj1.keys[ix].Equals(obj2.keys[ix]) ) 
 				{ 
-					return false;		// First element not lesser than then we cannot be.
+					return Utility.compare(whereOperand, obj2.keys[ix], obj1.keys[ix] );
 				}
 			}
-			return true;				// if we get here then every element was lesser.
+			return false;				// equal keys are not lesser.
 		}
 
 		public static bool operator <= (Multi obj1, Multi obj2)	
