@@ -41,7 +41,7 @@ namespace SQL4Unity.Tests
         // without an index
         [InlineData("select name from players where team = 'red'", "ann, cid")]
         [InlineData("select name from players where team != 'red'", "bob")]
-        [InlineData("select name from players where team in ('blue','green')", "bob")]
+        [InlineData("select name from players where team in ('blue', 'green')", "bob")]
         [InlineData("select points from scores where points < 100", "80")]
         [InlineData("select points from scores where points between (90,300)", "100, 250")]
         // and, or, parentheses

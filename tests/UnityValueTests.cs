@@ -30,7 +30,7 @@ namespace SQL4Unity.Tests
 
             sql.Ok("insert into things (v2, v3, v4, q, r, c, c32, go, tex, res, at) values " +
                    "({1,2}, {1,2,3}, {1,2,3,4}, {0,0,0,1}, {0,0,10,20}, {255,0,0}, {1,2,3,4}, {NAME:Hero}, " +
-                   "{NAME:Textures/stone}, {NAME:Textures/stone}, '2024-05-01 10:30:00')");
+                   "{NAME:Textures/stone}, {NAME:Textures/stone}, '2024-05-01 13:30:00')");
             SQLResult result = sql.Ok("select * from things");
 
             Assert.Equal(new UnityEngine.Vector2(1, 2), result.Get(0, "v2"));
@@ -43,7 +43,7 @@ namespace SQL4Unity.Tests
             Assert.Same(hero, result.Get(0, "go"));
             Assert.Equal("stone", ((UnityEngine.Object)result.Get(0, "tex")).name);
             Assert.Equal("stone", ((UnityEngine.Object)result.Get(0, "res")).name);
-            Assert.Equal(new DateTime(2024, 5, 1, 10, 30, 0), ((SQLDate)result.Get(0, "at")).get());
+            Assert.Equal(new DateTime(2024, 5, 1, 13, 30, 0), ((SQLDate)result.Get(0, "at")).get());
             Assert.True(Math.Abs((((SQLDate)result.Get(0, "stamp")).get() - DateTime.Now).TotalMinutes) < 1);
         }
 

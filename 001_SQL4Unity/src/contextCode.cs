@@ -1290,6 +1290,7 @@ namespace SQL4Unity
                                 }
                                 for (int p = 0; p < parameters.Length; p++)
                                 {
+                                    parameters[p] = parameters[p].Trim();
                                     string strVal;
                                     if (!DataType.extractData(leftColumn.dataType, ref parameters[p], out strVal, separator))
                                     {

@@ -112,8 +112,8 @@ namespace SQL4Unity
         [NonSerialized]
         private static readonly String[] fDate = { "yyyy-MM-dd", "yyyy-M-dd", "yyyy-M-d", "yyyy-MM-d" } ;          // can not use year at the end
         [NonSerialized] // not surialized but is a static so ok!
-        private static readonly String[] fTime = { "hh\\:mm", "h\\:mm", "hh\\:m", "h\\:m",
-                                               "hh\\:mm\\:ss", "hh\\:m\\:ss", "h\\:m\\:ss", "h\\:mm\\:s", "hh\\:m\\:s", "h\\:m\\:s"};
+        private static readonly String[] fTime = { "HH\\:mm", "H\\:mm", "HH\\:m", "H\\:m",
+                                               "HH\\:mm\\:ss", "HH\\:m\\:ss", "H\\:m\\:ss", "H\\:mm\\:s", "HH\\:m\\:s", "H\\:m\\:s"};
         public static DateTime? validate( String date )
             {
             DateTime? result = null;
