@@ -132,6 +132,7 @@ namespace SQL4Unity.Tests
                          sql.Ok("select name, colour from players, teams where players.team = teams.tname").Rows(sorted: true));
             Assert.Equal("ann:100:crimson, bob:80:navy",
                          sql.Ok("select name, points, colour from teams, scores, players where scores.player = players.id and teams.tname = players.team and points < 200").Rows(sorted: true));
+            sql.Fails("select name from players where team = team");
         }
     }
 }

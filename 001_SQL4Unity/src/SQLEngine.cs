@@ -295,6 +295,8 @@ namespace SQL4Unity
             catch (Exception exc)
             {
                 reportError(exc);
+                // Select fails too, rather than show the rows joined so far.
+                throw;
             }
 
             return result.rowsAffected;
@@ -844,7 +846,7 @@ namespace SQL4Unity
             }
             else if (indx[0] != null)
             {
-                if (tabs[1].datatable.rowIds.Count < tabs[0].datatable.rowIds.Count)
+                if (tabs[0].datatable.rowIds.Count < tabs[1].datatable.rowIds.Count)
                 {
                     swap = true;
                 }

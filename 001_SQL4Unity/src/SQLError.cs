@@ -75,18 +75,20 @@ namespace SQL4Unity
                     if (!lines[x].StartsWith("*") && lines[x].Length > 0)
                     {
                         // A line made only of "//" separators leaves parts empty, and reading
-                        // parts[0] then throws. The catch returns false, with errorList already
-                        // partly filled.
+                        // parts[0] then throws. The catch returns false and leaves the list unset.
                         string[] parts = lines[x].Split(seps, StringSplitOptions.RemoveEmptyEntries);
                         errorList[i] = parts[0];
                         i++;
 
                     }
                 }
+                // The list holds the kept lines only, so a number past them gets entry 0.
+                Array.Resize(ref errorList, i);
                 return true;
             }
             catch
             {
+                errorList = null;
                 return false;
             }
         }
@@ -177,9 +179,15 @@ namespace SQL4Unity
         /// </summary>
         private static int checkIx(int ix)
         {
-            // When errorList is null, the callers still index it and throw.
             if (quiet || errorList == null)
             {
+                // An unloaded list gets the quiet entry that a missing file gives, for the callers
+                // to read.
+                if (errorList == null)
+                {
+                    quiet = true;
+                    errorList = new string[1] { "No Error file. No details available" };
+                }
                 return 0;
             }
             if (ix >= errorList.Length)

@@ -122,7 +122,11 @@ namespace SQL4Unity
             else
             {
                 this.path = path;
-                return Open(name, this.path);
+                // Without a copy the database is opened at once, and an async caller hears so too.
+                bool got = Open(name, this.path);
+                if (callBack != null)
+                    callBack(got);
+                return got;
             }
             return true;
         }

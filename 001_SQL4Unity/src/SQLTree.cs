@@ -32,7 +32,7 @@ namespace SQL4Unity {
 				}
 				tree = parseConditions(table, conditions, wheres);
 				mergeIndex(tree);
-				return true;
+				return tree != null;
 			} catch (System.Exception ex) {
 				SQLEngine.reportError(ex);
 			}

@@ -1345,9 +1345,8 @@ namespace SQL4Unity
             catch (Exception ex)
             {
                 reportError(ex);
+                return false;
             }
-            // The method also reaches this line after an exception has been logged, so a caller
-            // sees true in that case.
             return true;
         }
 
