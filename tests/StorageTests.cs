@@ -30,5 +30,26 @@ namespace SQL4Unity.Tests
             Assert.Equal("q149", new SQLExecute(path).Ok("select name from players where id = 450").Rows());
             Assert.True(new FileInfo(path).Length <= full);
         }
+
+        [Fact]
+        public void AnObjectStoredOverALongerOneLeavesNoOldPages()
+        {
+            string path = Schema.Game().Save();
+            FileManager fm = new FileManager();
+            Assert.True(fm.Open(Path.GetDirectoryName(path), "game"));
+            byte[] noise = new byte[3000];
+            new System.Random(1).NextBytes(noise);
+            PageManager pm = new PageManager();
+            pm.ObjectToPage(noise, fm.head);
+            uint pageNr = pm.Write(fm);
+
+            pm.ObjectToPage(null, fm.head);
+            pm.Write(fm);
+
+            PageManager back = new PageManager();
+            back.Read(fm.file, pageNr);
+            Assert.Null(back.PageToObject<byte[]>(fm.head));
+            fm.Close();
+        }
     }
 }

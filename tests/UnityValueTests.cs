@@ -38,7 +38,7 @@ namespace SQL4Unity.Tests
             Assert.Equal(new UnityEngine.Vector4(1, 2, 3, 4), result.Get(0, "v4"));
             Assert.Equal(new UnityEngine.Quaternion(0, 0, 0, 1), result.Get(0, "q"));
             Assert.Equal(new UnityEngine.Rect(0, 0, 10, 20), result.Get(0, "r"));
-            Assert.Equal(new UnityEngine.Color(255, 0, 0, 0), result.Get(0, "c"));
+            Assert.Equal(new UnityEngine.Color(1, 0, 0, 0), result.Get(0, "c"));
             Assert.Equal(new UnityEngine.Color32(1, 2, 3, 4), result.Get(0, "c32"));
             Assert.Same(hero, result.Get(0, "go"));
             Assert.Equal("stone", ((UnityEngine.Object)result.Get(0, "tex")).name);

@@ -26,8 +26,7 @@ namespace SQL4Unity
         public static DataIndex Create(Index index)
         {
             DataIndex ret = null;
-            // Objects built in this branch are replaced below, because ret is reassigned after the
-            // switch in every case.
+            // An object built in this branch is kept; otherwise the type is made below by reflection.
             if (index.indexName == "WebGL")
             {
                 StreamingContext sc = new StreamingContext();
@@ -123,7 +122,8 @@ namespace SQL4Unity
             }
             // The object is made without running any constructor, so field initializers are
             // skipped and Init must set up all state.
-            ret = (DataIndex)FormatterServices.GetUninitializedObject(type);
+            if (ret == null)
+                ret = (DataIndex)FormatterServices.GetUninitializedObject(type);
 
             ret.id = index.id;
             // A new index is marked dirty so it is written on the next save.

@@ -945,7 +945,7 @@ namespace SQL4Unity
         {
             string str = ToString(value);
             if (isDisplay)
-                if (str.StartsWith("'") || str.StartsWith("{"))
+                if (str.Length > 1 && (str.StartsWith("'") || str.StartsWith("{")))
                     str = str.Substring(1, str.Length - 2);
             return str;
         }
@@ -1004,9 +1004,10 @@ namespace SQL4Unity
                     else
                       if (!Object.ToString(value, out str))
                         str = value.ToString();
-                    // Every parenthesis becomes a brace, so composite forms match the brace syntax
-                    // that extractData expects.
-                    str = str.Replace('(', '{').Replace(')', '}');
+                    // Every parenthesis of a composite form becomes a brace, so it matches the brace
+                    // syntax that extractData expects; a name or path keeps its own.
+                    if (!(value is Object))
+                        str = str.Replace('(', '{').Replace(')', '}');
                     return str;
             }
         }

@@ -190,6 +190,12 @@ namespace SQL4Unity
 
                 if (SerLen > 0)
                     makePage( bytes, bytPos, ref pageCount, (UInt16)SerLen );
+                // Pages past the new end are emptied, so Write ends the chain at them.
+                for (Int32 i = pageCount; i < pages.Count; i++)
+                    {
+                    pages[i].pageHeader.Length = 0;
+                    pages[i].pageHeader.isDirty = true;
+                    }
                 isDirty = true;
                 }
             catch (Exception err)
@@ -282,6 +288,9 @@ namespace SQL4Unity
                         m.Write( pages[i].page, 0, pages[i].pageHeader.Length );
                     m.Seek( 0, SeekOrigin.Begin );
                     m.Position = 0;
+                    if (!db.isCompressed)
+                        index = (DataIndex)bf.Deserialize( m );
+                    else
                     using (MemoryStream de = new MemoryStream())
                         {
                         using (GZipStream zip = new GZipStream( m, CompressionMode.Decompress ))

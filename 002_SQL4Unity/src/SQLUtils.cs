@@ -219,6 +219,7 @@ namespace SQL4Unity
 				{								
 					ErrMsg.Log ("Database " + name + " not found at " + origPath);
 					ErrMsg.Log ("Error:" + reader.error);
+					throw new System.IO.FileNotFoundException(reader.error, origPath);
 				}
 			}		
 		}	

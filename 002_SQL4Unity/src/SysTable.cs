@@ -95,8 +95,8 @@ namespace SQL4Unity
                 Table oldTab = tables[table.id];
                 if (oldTab.tableName != table.tableName)
                     {
-                    namIx.Remove( oldTab.tableName );
                     namIx.Add( table.tableName, table.id );
+                    namIx.Remove( oldTab.tableName );
                     }
                 table.dataTable = oldTab.dataTable;
                 tables[table.id] = table;
@@ -144,8 +144,8 @@ namespace SQL4Unity
                 Index oldIndex = indexes[index.id];
                 if (oldIndex.indexName != index.indexName)
                     {
-                    namIx.Remove( oldIndex.indexName );
                     namIx.Add( index.indexName, index.id );
+                    namIx.Remove( oldIndex.indexName );
                     }
                 index.dataIndex = oldIndex.dataIndex;
                 indexes[index.id] = index;
@@ -194,8 +194,8 @@ namespace SQL4Unity
                     Column oldCol = columns[column.id];
                     if (oldCol.columnName != column.columnName)
                         {
-                        namIx.Remove( oldCol.columnName );
                         namIx.Add( column.columnName, column.id );
+                        namIx.Remove( oldCol.columnName );
                         }
                     columns[column.id] = column;
                     setDirty();

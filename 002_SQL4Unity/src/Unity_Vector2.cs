@@ -215,9 +215,8 @@ namespace SQL4Unity
 
 		public static UnityEngine.Color Get(Color v)
 		{
-			// The bytes are passed as floats without scaling. For example, r = 255 gives a channel
-			// value of 255f, not 1f.
-			UnityEngine.Color col = new UnityEngine.Color ((float)v.r,(float)v.g,(float)(v.b),(float)(v.a));
+			// The bytes are scaled to the engine's 0 to 1 channels. For example, r = 255 gives 1f.
+			UnityEngine.Color col = new UnityEngine.Color (v.r / 255f, v.g / 255f, v.b / 255f, v.a / 255f);
 			return col;
 		}
 	}
