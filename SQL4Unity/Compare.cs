@@ -59,8 +59,7 @@ namespace SQL4Unity
                 case TypeCode.String:
                     // string.Compare uses culture-sensitive ordering, so results can differ
                     // between cultures.
-                    int cmp1 = string.Compare((String)arg1.arg, (String)arg2.arg);
-                    return cmp1 > 0;
+                    return string.Compare((String)arg1.arg, (String)arg2.arg) > 0;
                 // A missing value on the left counts as greater and less than any non-null right
                 // value, and as neither when both are null.
                 case TypeCode.DBNull:
@@ -106,8 +105,7 @@ namespace SQL4Unity
                 case TypeCode.Char:
                     return (char)arg1.arg < (Char)arg2.arg;
                 case TypeCode.String:
-                    int cmp1 = string.Compare((String)arg1.arg, (String)arg2.arg);
-                    return cmp1 < 0;
+                    return string.Compare((String)arg1.arg, (String)arg2.arg) < 0;
                 case TypeCode.DBNull:
                     if (arg2.arg != DBNull.Value)
                     {
@@ -150,8 +148,7 @@ namespace SQL4Unity
                 case TypeCode.Char:
                     return (char)arg1.arg >= (Char)arg2.arg;
                 case TypeCode.String:
-                    int cmp1 = string.Compare((String)arg1.arg, (String)arg2.arg);
-                    return cmp1 >= 0;
+                    return string.Compare((String)arg1.arg, (String)arg2.arg) >= 0;
                 // Null on the left always satisfies >= and <=, whatever the right value is.
                 case TypeCode.DBNull:
                     return true;
@@ -190,8 +187,7 @@ namespace SQL4Unity
                 case TypeCode.Char:
                     return (char)arg1.arg <= (Char)arg2.arg;
                 case TypeCode.String:
-                    int cmp1 = string.Compare((String)arg1.arg, (String)arg2.arg);
-                    return cmp1 <= 0;
+                    return string.Compare((String)arg1.arg, (String)arg2.arg) <= 0;
                 case TypeCode.DBNull:
                     return true;
                 default:

@@ -114,8 +114,7 @@ namespace SQL4Unity
                 pm = new PageManager();
             }
             pm.ObjectToPage(this, fm.head);
-            uint add = pm.Write(fm);
-            return add;
+            return pm.Write(fm);
         }
 
         public object GetValue(UInt16 column)

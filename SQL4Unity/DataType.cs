@@ -646,35 +646,35 @@ namespace SQL4Unity
             switch (dataType.ToLower())
             {
                 case "vector2":
-                    value = (object)Vector2.Get((Vector2)value);
+                    value = Vector2.Get((Vector2)value);
                     break;
                 case "vector3":
-                    value = (object)Vector3.Get((Vector3)value);
+                    value = Vector3.Get((Vector3)value);
                     break;
                 case "vector4":
-                    value = (object)Vector4.Get((Vector4)value);
+                    value = Vector4.Get((Vector4)value);
                     break;
                 case "rect":
-                    value = (object)Rect.Get((Rect)value);
+                    value = Rect.Get((Rect)value);
                     break;
                 case "quaternion":
-                    value = (object)Quaternion.Get((Quaternion)value);
+                    value = Quaternion.Get((Quaternion)value);
                     break;
                 case "color":
-                    value = (object)Color.Get((Color)value);
+                    value = Color.Get((Color)value);
                     break;
                 case "color32":
-                    value = (object)Color32.Get((Color32)value);
+                    value = Color32.Get((Color32)value);
                     break;
                 case "gameobject":
-                    value = (object)GameObject.Get((GameObject)value);
+                    value = GameObject.Get((GameObject)value);
                     break;
                 case "resource":
                 case "texture2d":
                 case "material":
                 case "sprite":
                 case "audioclip":
-                    value = (object)Object.Get((Object)value);
+                    value = Object.Get((Object)value);
                     break;
             }
             return value;

@@ -97,8 +97,7 @@ namespace SQL4Unity
 			// The index is written once at creation, so dataIndex holds a real page number before
 			// created is set.
 			pm.ObjectToPage(dataindex, fm.head);
-			uint page = pm.Write( fm );
-			dataIndex = page;
+			dataIndex = pm.Write( fm );
 			created = true;
 		}
 		

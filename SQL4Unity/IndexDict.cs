@@ -193,8 +193,7 @@ namespace SQL4Unity
 				{ 
 					for (int ix = 0; ix < rows[(T)value].Count; ix++) 
 					{
-						ushort rowid = rows[(T)value][ix];
-						rowids.Add( rowid );
+						rowids.Add( rows[(T)value][ix] );
 					}
 				}
 				break;
@@ -205,8 +204,7 @@ namespace SQL4Unity
 					{ 
 						for (int ix = 0; ix < rows[key].Count; ix++) 
 						{
-							ushort rowid = rows[key][ix];
-							rowids.Add( rowid );
+							rowids.Add( rows[key][ix] );
 						}
 					}
 				}
@@ -220,8 +218,7 @@ namespace SQL4Unity
 					{ 
 						for (int ix2 = 0; ix2 < rows[set[ix]].Count; ix2++) 
 						{
-							ushort rowid = rows[set[ix]][ix2];
-							rowids.Add( rowid );
+							rowids.Add( rows[set[ix]][ix2] );
 						}
 					}
 				}
@@ -236,8 +233,7 @@ namespace SQL4Unity
 					{ 
 						for (int ix2 = 0; ix2 < rows[key].Count; ix2++) 
 						{
-							ushort rowid = rows[key][ix2];
-							rowids.Add( rowid );
+							rowids.Add( rows[key][ix2] );
 						}
 					}
 				}
@@ -252,8 +248,7 @@ namespace SQL4Unity
 					{ 
 						for (int ix2 = 0; ix2 < rows[key].Count; ix2++) 
 						{
-							ushort rowid = rows[key][ix2];
-							rowids.Add( rowid );
+							rowids.Add( rows[key][ix2] );
 						}
 					}
 				}

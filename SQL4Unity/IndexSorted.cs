@@ -159,8 +159,7 @@ namespace SQL4Unity
 				{ 
 					for (int ix = 0; ix < rows[(T)value].Count; ix++) 
 					{
-						ushort rowid = rows[(T)value][ix];
-						rowids.Add( rowid );
+						rowids.Add( rows[(T)value][ix] );
 					}
 				}
 				break;
@@ -171,8 +170,7 @@ namespace SQL4Unity
 					{ 
 						for (int ix = 0; ix < rows[key].Count; ix++) 
 						{
-							ushort rowid = rows[key][ix];
-							rowids.Add( rowid );
+							rowids.Add( rows[key][ix] );
 						}
 					}
 				}
@@ -185,8 +183,7 @@ namespace SQL4Unity
 					{ 
 						for (int ix2 = 0; ix2 < rows[set[ix]].Count; ix2++) 
 						{
-							ushort rowid = rows[set[ix]][ix2];
-							rowids.Add( rowid );
+							rowids.Add( rows[set[ix]][ix2] );
 						}
 					}
 				}
@@ -239,8 +236,7 @@ namespace SQL4Unity
 					List<ushort> lists = vs[ix];
 					for (int ix2 = 0; ix2 < lists.Count; ix2++) 
 					{ 
-						ushort rowid = lists[ix2];
-						rowids.Add( rowid );
+						rowids.Add( lists[ix2] );
 					}
 				}
 				break;
@@ -259,8 +255,7 @@ namespace SQL4Unity
 						List<ushort> lists = vs2[ix];
 						for (int ix2 = 0; ix2 < lists.Count; ix2++) 
 						{ 
-							ushort rowid = lists[ix2];
-							rowids.Add( rowid );
+							rowids.Add( lists[ix2] );
 						}
 					
 				}

@@ -37,14 +37,13 @@ namespace SQL4Unity {
 		{ 
 			// Lesser results are ordered first, hence all future from bottom to start
 			// First test different as DBNull always is small
-			string whereOperand = "<";
 			// Each key is checked from last column to first; a DBNull in obj2 matches any value in
 			// that position, and the first column that differs decides.
 			for (int ix = (obj1.keys.Length - 1); ix >= 0; ix--) 
 			{
 				if (obj2.keys[ix] != DBNull.Value && !obj1.keys[ix].Equals(obj2.keys[ix]) ) 
 				{ 
-					return Utility.compare(whereOperand, obj2.keys[ix], obj1.keys[ix] );
+					return Utility.compare("<", obj2.keys[ix], obj1.keys[ix] );
 				}
 			}
 			return false;				// equal keys are not greater.
@@ -58,13 +57,12 @@ namespace SQL4Unity {
 		public static bool operator < (Multi obj1, Multi obj2)	
 		{ 
 			// Lesser results are ordered first, hence all future from bottom to start
-			string whereOperand = ">";
 			for (int ix = (obj1.keys.Length - 1); ix >= 0; ix--) 
 			{
 				
 				if (obj2.keys[ix] != DBNull.Value && !obj1.keys[ix].Equals(obj2.keys[ix]) ) 
 				{ 
-					return Utility.compare(whereOperand, obj2.keys[ix], obj1.keys[ix] );
+					return Utility.compare(">", obj2.keys[ix], obj1.keys[ix] );
 				}
 			}
 			return false;				// equal keys are not lesser.

@@ -24,7 +24,7 @@ namespace SQL4Unity
 			file.Read( buff, 0, PageHeader.size);
 			pageHeader.Set( buff );
 			// Only the stored payload length is read into page.
-			file.Read(page, 0, (int) pageHeader.Length );
+			file.Read(page, 0, pageHeader.Length );
 		}
 		
 		public void Write(System.IO.FileStream file, uint pageNr) 

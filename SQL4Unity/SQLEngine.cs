@@ -286,7 +286,7 @@ namespace SQL4Unity
                     SQLwhere jn = parse.joins[x];
                     // A join clause stores the left column name in column and the right column
                     // name in value.
-                    Column tCol = sys.columns[sys.namIx[(string)jn.column]];
+                    Column tCol = sys.columns[sys.namIx[jn.column]];
                     Column jCol = sys.columns[sys.namIx[jn.value.ToString()]];
                     join.Check(tCol, jCol, jn.operand);
                 }
@@ -399,7 +399,7 @@ namespace SQL4Unity
                                         }
                                         // A key that another matched row would also take is refused too.
                                         Multi newKey = new Multi(skey.newKeys);
-                                        if (index.CheckKey((object[])skey.newKeys) || newKeys.Contains(newKey))
+                                        if (index.CheckKey(skey.newKeys) || newKeys.Contains(newKey))
                                         {
                                             result.message = SQLError.Message(43, new string[] { index.displayName });
                                             return false;

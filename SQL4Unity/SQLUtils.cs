@@ -26,9 +26,7 @@ namespace SQL4Unity
 			if (string.IsNullOrEmpty (seperator))
 				seperator = "_";
 				
-			string name = string.Empty;
-
-			name = database.ToLower ();
+			string name = database.ToLower ();
 
 			if (!string.IsNullOrEmpty (table))
 				name = name + seperator + table.ToLower ();
@@ -166,8 +164,7 @@ namespace SQL4Unity
 
 		private static IEnumerator GetFile(string name, string origPath, string newPath )
 		{  
-			IEnumerator cor = DoWWW_WebGL(name,origPath,newPath);
-			yield return mono.StartCoroutine(cor); 		
+			yield return mono.StartCoroutine(DoWWW_WebGL(name,origPath,newPath)); 		
 		}
 
 		static IEnumerator DoWWW_WebGL(string name, string origPath, string newPath)

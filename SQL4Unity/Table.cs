@@ -86,8 +86,7 @@ namespace SQL4Unity
 				datatable.id = id;
 
 				pm.ObjectToPage (datatable, fm.head);
-				uint dpageIx = pm.Write (fm);
-				dataTable = dpageIx;
+				dataTable = pm.Write (fm);
 				created = true;
 				sys = fm.sys;
 				datatable.Open (fm);
@@ -140,7 +139,7 @@ namespace SQL4Unity
 				Column c = sys.columns [columns [i]];
 				if (c.autoIncrement) 
 				{
-					datatable.lastAI.Add (c.id, (ushort)0);
+					datatable.lastAI.Add (c.id, 0);
 					datatable.setDirty ();
 				}
 			}			
@@ -187,7 +186,7 @@ namespace SQL4Unity
 					datatable.isDirty = false;
 
 					pm.ObjectToPage (datatable,fm.head);
-					uint dpageIx = pm.Write (fm);
+					pm.Write (fm);
 				}
 				for(int i=0;i<indexes.Count;i++)
 				{

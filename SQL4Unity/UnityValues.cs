@@ -43,8 +43,7 @@ namespace SQL4Unity
 
 		public static UnityEngine.Vector2 Get(Vector2 v)
 		{
-			UnityEngine.Vector2 vec = new UnityEngine.Vector2 (v.x,v.y);
-			return vec;
+			return new UnityEngine.Vector2 (v.x,v.y);
 		}
 	}
 
@@ -95,8 +94,7 @@ namespace SQL4Unity
 
 		public static UnityEngine.Vector3 Get(Vector3 v)
 		{
-			UnityEngine.Vector3 vec = new UnityEngine.Vector3 (v.x,v.y,v.z);
-			return vec;
+			return new UnityEngine.Vector3 (v.x,v.y,v.z);
 		}
 	}
 
@@ -150,8 +148,7 @@ namespace SQL4Unity
 
 		public static UnityEngine.Vector4 Get(Vector4 v)
 		{
-			UnityEngine.Vector4 vec = new UnityEngine.Vector4 (v.x,v.y,v.z,v.w);
-			return vec;
+			return new UnityEngine.Vector4 (v.x,v.y,v.z,v.w);
 		}
 	}
 
@@ -216,8 +213,7 @@ namespace SQL4Unity
 		public static UnityEngine.Color Get(Color v)
 		{
 			// The bytes are scaled to the engine's 0 to 1 channels. For example, r = 255 gives 1f.
-			UnityEngine.Color col = new UnityEngine.Color (v.r / 255f, v.g / 255f, v.b / 255f, v.a / 255f);
-			return col;
+			return new UnityEngine.Color (v.r / 255f, v.g / 255f, v.b / 255f, v.a / 255f);
 		}
 	}
 
@@ -264,8 +260,7 @@ namespace SQL4Unity
 
 		public static UnityEngine.Color32 Get(Color32 v)
 		{
-			UnityEngine.Color32 col = new UnityEngine.Color32 (v.r,v.g,v.b,v.a);
-			return col;
+			return new UnityEngine.Color32 (v.r,v.g,v.b,v.a);
 		}
 	}
 
@@ -316,8 +311,7 @@ namespace SQL4Unity
 
 		public static UnityEngine.Quaternion Get(Quaternion v)
 		{
-			UnityEngine.Quaternion vec = new UnityEngine.Quaternion (v.x,v.y,v.z,v.w);
-			return vec;
+			return new UnityEngine.Quaternion (v.x,v.y,v.z,v.w);
 		}
 	}
 
@@ -370,8 +364,7 @@ namespace SQL4Unity
 		public static UnityEngine.Rect Get(Rect v)
 		{
 			// Maps x, y, z and w to the UnityEngine.Rect constructor arguments in that order.
-			UnityEngine.Rect rect = new UnityEngine.Rect (v.x,v.y,v.z,v.w);
-			return rect;
+			return new UnityEngine.Rect (v.x,v.y,v.z,v.w);
 		}
 	}
 
