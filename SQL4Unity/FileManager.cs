@@ -38,7 +38,7 @@ namespace SQL4Unity
         name = Path.Combine(name, string.Empty);
         if (File.Exists(name))
           File.Delete(name);
-        file = File.Create(name, 1024);
+        file = File.Create(name, Page.size);
 
         stack = new SQLStack();
         head = database;

@@ -11,7 +11,7 @@ namespace SQL4Unity
     public class PageManager
         {
 
-        private const Int32 dataLen = 1009;
+        private const Int32 dataLen = Page.size - PageHeader.size;
                                                   //====================================================
                                                   //
                                                   //   Load a serieseof related pages
