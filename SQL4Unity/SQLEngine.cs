@@ -19,7 +19,7 @@ namespace SQL4Unity
         #region IndexesColumns
         private Dictionary<ushort, Index> indexes = new Dictionary<ushort, Index>();
         private Dictionary<ushort, Column> columns = new Dictionary<ushort, Column>();
-        private Dictionary<ushort, List<ushort>> colIindexes = new Dictionary<ushort, List<ushort>>();
+        private Dictionary<ushort, List<ushort>> colIndexes = new Dictionary<ushort, List<ushort>>();
         #endregion
 
         /// <summary>
@@ -562,7 +562,7 @@ namespace SQL4Unity
         {
             indexes.Clear();
             columns.Clear();
-            colIindexes.Clear();
+            colIndexes.Clear();
             try
             {
                 // Without WHERE clauses the maps stay empty, and no clause gets an index.
@@ -585,9 +585,9 @@ namespace SQL4Unity
                             if (!columns.ContainsKey(column.id))
                             {
                                 columns.Add(column.id, column);
-                                colIindexes.Add(column.id, new List<ushort>());
+                                colIndexes.Add(column.id, new List<ushort>());
                             }
-                            colIindexes[column.id].Add(index.id);
+                            colIndexes[column.id].Add(index.id);
                         }
                     }
                 }
@@ -639,9 +639,9 @@ namespace SQL4Unity
             try
             {
                 SQLIndex result = new SQLIndex(column);
-                for (int ix1 = 0; ix1 < colIindexes[column.id].Count; ix1++)
+                for (int ix1 = 0; ix1 < colIndexes[column.id].Count; ix1++)
                 {
-                    ushort ix = colIindexes[column.id][ix1];
+                    ushort ix = colIndexes[column.id][ix1];
                     Index index = indexes[ix];
                     // If the column is not found in the index, its position defaults to 0.
                     int colIndIndex = 0;
@@ -882,9 +882,9 @@ namespace SQL4Unity
             // The outer values are read from the first index on the column. This happens only if
             // that index has a single column; a multi-column first index falls back to reading
             // rows. Rows missing from the index get DBNull.
-            if (colIindexes.ContainsKey(cols[0].id))
+            if (colIndexes.ContainsKey(cols[0].id))
             {
-                foreach (ushort ix1 in colIindexes[cols[0].id])
+                foreach (ushort ix1 in colIndexes[cols[0].id])
                 {
                     Index index = sys.indexes[ix1];
                     if (index.columns.Count > 1)

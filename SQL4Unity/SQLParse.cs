@@ -321,14 +321,14 @@ namespace SQL4Unity
                                    { thisColumn.dataType, columnNames[t], DataType.makeValid(thisColumn.dataType, string.Empty)}, trace);
                                       // E0019 - Value supplied did not match specified column datatype.
                     }
-                    object autoIdent;
-                    if (!DataType.isValid(thisColumn.dataType, data, ref result.message, out autoIdent))
+                    object validValue;
+                    if (!DataType.isValid(thisColumn.dataType, data, ref result.message, out validValue))
                     {
                         return (SQLError.Error(16, ref result.message, new string[] { data, columnNames[t], result.message}, trace));
                                       // E0016 - CDATA section failed validation and cannot be inserted.
                     }
                     columnValues[t] = data;
-                    columns.Add(thisColumn.columnName, autoIdent);
+                    columns.Add(thisColumn.columnName, validValue);
                 }
                 // Items left over after every named column has been filled mean there were more
                 // values than columns.
@@ -361,13 +361,13 @@ namespace SQL4Unity
                                     new string[1] {
                                          colSchema.displayName}, trace));
                             }
-                            object autoIdent;
-                            if (!DataType.isValid(colSchema.dataType, colSchema.value, ref result.message, out autoIdent))
+                            object validValue;
+                            if (!DataType.isValid(colSchema.dataType, colSchema.value, ref result.message, out validValue))
                             {
                                 return(SQLError.Error(27, ref result.message,//  E0027 - Default value failed datatype validation
                                                 new string[3] { colSchema.value, colSchema.displayName, result.message }, trace));
                             }
-                            columns.Add(colSchema.columnName, autoIdent);
+                            columns.Add(colSchema.columnName, validValue);
                         }
                         else if (columns[colSchema.columnName] == System.DBNull.Value)
                         {
@@ -878,8 +878,8 @@ namespace SQL4Unity
                                    { colSchema.dataType, colSchema.displayName, DataType.makeValid(colSchema.dataType, string.Empty)}, trace);
                             // E0019 - Value supplied did not match specified column datatype.
                     }
-                    object autoIdent;
-                    if (!DataType.isValid(colSchema.dataType, data, ref result.message, out autoIdent))
+                    object validValue;
+                    if (!DataType.isValid(colSchema.dataType, data, ref result.message, out validValue))
                     {
                         return SQLError.Error(16, ref result.message, new string[]
                                            { data, colSchema.displayName, result.message}, trace);
@@ -887,13 +887,13 @@ namespace SQL4Unity
                     }
 
                     // An explicit NULL is refused for a column that does not allow NULL.
-                    if (!colSchema.allowNull && autoIdent == DBNull.Value)
+                    if (!colSchema.allowNull && validValue == DBNull.Value)
                     {
                         result.message = SQLError.Message(53, colSchema.displayName);   // E0053 - Specified value for column not able to be NULL.
                         return -1;
                     }
 
-                    columns.Add(colSchema.columnName, autoIdent);
+                    columns.Add(colSchema.columnName, validValue);
                 }
                 // Finally, for any timestamp column not specified we add a time stamp column
 
@@ -1152,14 +1152,14 @@ namespace SQL4Unity
                             {
                                 case "'":
                                     {
-                                        int valueColonPos = colList.Substring(1).IndexOf("'") + 1;
-                                        posSpace = posParen = valueColonPos + 1;
+                                        int valueQuotePos = colList.Substring(1).IndexOf("'") + 1;
+                                        posSpace = posParen = valueQuotePos + 1;
                                         break;
                                     }
                                 case "{":
                                     {
-                                        int valueColonPos = colList.Substring(1).IndexOf("}") + 1;
-                                        posSpace = posParen = valueColonPos + 1;
+                                        int valueBracePos = colList.Substring(1).IndexOf("}") + 1;
+                                        posSpace = posParen = valueBracePos + 1;
                                         break;
                                     }
                                 case "(":
@@ -1296,12 +1296,12 @@ namespace SQL4Unity
                                     {
                                         return SQLError.Error(15, ref result.message, new string[] { leftColumn.displayName, rightName });
                                     }
-                                    object autoIdent;
-                                    if (!DataType.isValid(leftColumn.dataType, strVal, ref result.message, out autoIdent))
+                                    object validValue;
+                                    if (!DataType.isValid(leftColumn.dataType, strVal, ref result.message, out validValue))
                                     {
                                         return SQLError.Error(16, ref result.message, new string[] { strVal, leftColumn.displayName, result.message });
                                     }
-                                    values.Add(autoIdent);
+                                    values.Add(validValue);
                                 }
                                 // The lower bound of a between must compare strictly less than the
                                 // upper bound. "between (5,5)" is rejected.

@@ -72,13 +72,13 @@ namespace SQL4Unity {
 		/// <summary>
 		/// Returns null for ignored, join or unindexed conditions so they are never merged.
 		/// </summary>
-		private static SQLIndex getIndex(SQLTree tree, int inIx) {
+		private static SQLIndex getIndex(SQLTree tree, int andIx) {
 			SQLIndex ix = null;
-			SQLTree tax = tree.ands[inIx];
-			if (tax.ignore)
+			SQLTree andTree = tree.ands[andIx];
+			if (andTree.ignore)
 				return null;
-			if (tax.where != null) {
-				SQLwhere where = tax.where;
+			if (andTree.where != null) {
+				SQLwhere where = andTree.where;
 				if (where.join)
 					return null;
 				if (where.index != null && where.index[0] != null)

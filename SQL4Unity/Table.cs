@@ -242,7 +242,7 @@ namespace SQL4Unity
 			return -1;
 		}
 
-		public bool AddtoIndex(ushort i, Index index, DataRow row, out string msg)
+		public bool AddtoIndex(ushort k, Index index, DataRow row, out string msg)
 		{
 			msg = string.Empty;
 
@@ -256,7 +256,7 @@ namespace SQL4Unity
 				msg = "204|" + index.displayName + "|" + sqlIx.showKeys (false);				
 				// Passing k undoes only the indexes before this one. The current index returned
 				// false, so it holds nothing to remove.
-				DeleteIndexVals(i,row);
+				DeleteIndexVals(k,row);
 				return false;
 			}
 

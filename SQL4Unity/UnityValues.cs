@@ -411,14 +411,14 @@ namespace SQL4Unity
 		public Object(string path, string dataType, UnityEngine.Object obj)
 		{
 			this.path = string.Empty;
-			string[] pagedirs = path.Split('.')[0].Split('/');
+			string[] segments = path.Split('.')[0].Split('/');
 			int i;
-			for (i = pagedirs.Length - 2; i >= 0; i--)
-				if (pagedirs [i].ToLower().Equals("resources"))
+			for (i = segments.Length - 2; i >= 0; i--)
+				if (segments [i].ToLower().Equals("resources"))
 					break;
 			i++;
-			for (; i < pagedirs.Length; i++) {
-				this.path += pagedirs [i] + "/";
+			for (; i < segments.Length; i++) {
+				this.path += segments [i] + "/";
 			}
 			this.path = this.path.Substring(0,this.path.Length-1);	
 			this.dataType = dataType.ToLower();
@@ -426,7 +426,7 @@ namespace SQL4Unity
 			// An unnamed object takes the last path segment as its name.
 			if(string.IsNullOrEmpty(obj.name))
 			{
-				this.name = pagedirs[pagedirs.Length-1];
+				this.name = segments[segments.Length-1];
 			}
 			else
 			{
