@@ -38,7 +38,7 @@ namespace SQL4Unity
 		[NonSerialized]
 		private PageManager pm;
 		
-		// SQL4Unity when a SQL4Unity Serialized object is created run setDefaults function.
+		// When a serialized Index is read back, setDefaults runs first.
 		[OnDeserializing()]
 		private void setDefaults(StreamingContext sc) 
 		{
@@ -68,7 +68,7 @@ namespace SQL4Unity
 			dataType = (string) si.GetValue("dataType", typeof(string));
 			dataIndex = (uint) si.GetValue("dataIndex", typeof(uint));
 		}
-		//	SQL4Unity Custom SerializeSQL4Unity object method called by Serializeion.
+		//	Custom serialization method called by the serializer.
 		public void GetObjectData(SerializationInfo si, StreamingContext sc)
 		{
 			//	Add an entry to the Collection of each attribtue of the object to be serialized.
@@ -87,7 +87,7 @@ namespace SQL4Unity
 			si.AddValue("dataIndex", dataIndex);
 		}
 	
-		//	The following functino run by the SQL4Unity Engine add and remove index
+		//	The following functions run by the SQL4Unity Engine add and remove index
 		
 		// Initialize the index
 		public void Init( FileManager fm ) 

@@ -53,7 +53,7 @@ namespace SQL4Unity
 		
 		
 		
-		//	SQL4Unity Custom SerializeSQL4Unity object method called by Serializeion.
+		//	Custom serialization method called by the serializer.
 		public void GetObjectData(SerializationInfo si, StreamingContext sc)
 		{
 			//	Add an entry to the Collection of each attribtue of the object to be serialized.
